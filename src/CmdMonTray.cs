@@ -190,12 +190,12 @@ public class CmdMonTray : Form {
         Application.Exit();
     }
 
-    protected override void OnLoad(EventArgs e) {
+    protected override void OnShown(EventArgs e) {
         // The form exists only to host the message loop and timer; it stays hidden and out of the
         // taskbar.
-        Visible = false;
         ShowInTaskbar = false;
-        base.OnLoad(e);
+        Visible = false;
+        base.OnShown(e);
     }
 
     /// <summary>
