@@ -96,7 +96,9 @@ public class CmdMonTray : Form {
             using (Graphics g = Graphics.FromImage(bmp)) {
                 g.Clear(Color.Transparent);
                 using (SolidBrush brush = new SolidBrush(Color.Lime)) {
-                    g.DrawString("C>", new Font("Consolas", 8, FontStyle.Bold), brush, 0, 0);
+                    using (Font font = new Font("Consolas", 8, FontStyle.Bold)) {
+                        g.DrawString("C>", font, brush, 0, 0);
+                    }
                 }
             }
             // GetHicon creates a native icon handle that outlives the disposed bitmap, so the
