@@ -59,8 +59,7 @@ public class CmdMonTray : Form {
         string[] args = Environment.GetCommandLineArgs();
         // The welcome balloon appears only when the exact argument "--firstrun" is present; a
         // plain start shows nothing.
-        bool suppressWelcome = (Array.IndexOf(args, "--firstrun") < 0);
-        if (!suppressWelcome) {
+        if (Array.IndexOf(args, "--firstrun") >= 0) {
             ShowFirstRunNotification();
         }
     }
